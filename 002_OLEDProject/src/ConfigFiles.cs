@@ -17,6 +17,11 @@ namespace OLEDProject
         private VcomCommands vcom;
         private SpiFlash files;
 
+        /// <summary>
+        /// The shows, in tab order; each value is its tab index and its index in Script.
+        /// </summary>
+        public enum DEMO_TYPE { slides, text, time, hardware, video }
+
         public void Copy(string dest, string source)
         {
             if (source == "" || (!File.Exists(source))) return;
