@@ -137,9 +137,9 @@ namespace OledCmd
                         Console.WriteLine(vcmd.VcmdFile(arg, timeout));
                     }
                 }
-                else if (args.Length >= 2 && args[0] == "BURN" && vcmd.version[0] == '2')
+                else if (args[0] == "BURN" && vcmd.version[0] == '2')
                 {
-                    if (args[1] == "write" && args.Length >= 3)
+                    if (args.Length >= 3 && args[1] == "write")
                     {
                         if (!File.Exists(args[2])) return;
                         FileStream fs = new FileStream(args[2], FileMode.Open);

@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace Tests
+{
+    /// <summary>
+    /// The board stand-in started by stubs/start-board.sh in a folder of its own, and OledCmd run
+    /// against it as a user runs it: the built OledCmd.dll with dotnet, PNP_DEVICES and stubs/ on
+    /// PATH.
+    /// </summary>
+    public sealed class Board : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        static readonly string Stubs = Path.Combine(Root, "stubs");
+        // tests/bin/<configuration>/net10.0: OledCmd is built in the same configuration.
+        public static readonly string OledCmdDll = Path.Combine(Root, "001_OledCmd", "bin",
+            Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(AppContext.BaseDirectory))), "net10.0", "OledCmd.dll");
+
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "oled-" + Guid.NewGuid().ToString("N"));
+        public readonly string Pnp;
+
+        public Board(string version = "2.01.00")
+        {
+            Pnp = Run("bash", new[] { Path.Combine(Stubs, "start-board.sh"), Dir, version }, null).Output.Trim();
+        }
+
+        static string FindRoot()
+        {
+            string dir = AppContext.BaseDirectory;
+            while (!System.IO.File.Exists(Path.Combine(dir, "OLED.slnx")))
+                dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+
+        public string File(string name) => Path.Combine(Dir, name);
+
+        public (string Output, int ExitCode) OledCmd(params string[] args)
+        {
+            return Run("dotnet", args.Prepend(OledCmdDll), Pnp);
+        }
+
+        /// <summary>
+        /// OledCmd run with the board's USB disk (the folder "disk") as the first small drive.
+        /// </summary>
+        public (string Output, int ExitCode) OledCmdOnDisk(params string[] args)
+        {
+            return Run("sh", new[] { Path.Combine(Stubs, "board-disk.sh"), File("disk"), "dotnet", OledCmdDll }.Concat(args), Pnp);
+        }
+
+        public (string Output, int ExitCode) Run(string program, IEnumerable<string> args, string pnp)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(program)
+            {
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+                WorkingDirectory = Directory.Exists(Dir) ? Dir : Root
+            };
+            foreach (string arg in args)
+                start.ArgumentList.Add(arg);
+            start.Environment["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+            start.Environment["PNP_DEVICES"] = pnp ?? File("none");
+            using Process process = Process.Start(start);
+            var output = process.StandardOutput.ReadToEndAsync();
+            if (!process.WaitForExit(120000))
+                process.Kill(true);
+            process.WaitForExit();
+            return (output.Result, process.ExitCode);
+        }
+
+        public void Dispose()
+        {
+            foreach (string pid in System.IO.File.ReadAllLines(File("pids")))
+                try { Process.GetProcessById(int.Parse(pid)).Kill(); } catch (ArgumentException) { }
+            Directory.Delete(Dir, true);
+        }
+    }
+}
