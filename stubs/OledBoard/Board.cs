@@ -115,9 +115,9 @@ class Board
             {
                 Handle(line);
             }
-            catch (FormatException)
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException)
             {
-                // A malformed number: the line is ignored.
+                // A malformed line is ignored.
             }
         }
     }
@@ -244,6 +244,7 @@ class Board
                     Sum = int.Parse(fields[2], NumberStyles.HexNumber),
                     Data = new byte[int.Parse(fields[3])]
                 };
+                // An empty file is complete at once.
                 flash[slot].SumOk = flash[slot].Data.Length == 0 && flash[slot].Sum == 0;
                 current = slot;
                 position = 0;
