@@ -37,6 +37,13 @@ namespace Tests
 
         public string File(string name) => Path.Combine(Dir, name);
 
+        public static byte[] Random(int length)
+        {
+            byte[] data = new byte[length];
+            new Random(length).NextBytes(data);
+            return data;
+        }
+
         public (string Output, int ExitCode) OledCmd(params string[] args)
         {
             return Run("dotnet", args.Prepend(OledCmdDll), Pnp);

@@ -23,13 +23,6 @@ namespace Tests
             return board.File(name);
         }
 
-        static byte[] Random(int length)
-        {
-            byte[] data = new byte[length];
-            new Random(length).NextBytes(data);
-            return data;
-        }
-
         [Fact]
         public void NoArgumentsPrintsUsage()
         {
@@ -73,7 +66,7 @@ namespace Tests
         [Fact]
         public void FileWriteStoresTheFileUnderB()
         {
-            string file = WriteFile("cat.gbm", Random(20000));
+            string file = WriteFile("cat.gbm", Board.Random(20000));
             board.OledCmd("FILE", "write", file);
             Assert.Equal(new[] { "0,B:\\cat.gbm,20000" }, Lines("FILE", "dir"));
             Assert.Contains("B:\\cat.gbm,size:20000,sum:OK", Lines("FILE", "list"));
@@ -82,7 +75,7 @@ namespace Tests
         [Fact]
         public void FileWriteSendsOnlyTheFirstTwoMebibytes()
         {
-            byte[] data = Random(3000000);
+            byte[] data = Board.Random(3000000);
             board.OledCmd("FILE", "write", WriteFile("big", data));
             Assert.Equal(new[] { "0,B:\\big,2097152" }, Lines("FILE", "dir"));
             Assert.Contains("B:\\big,size:2097152,sum:OK", Lines("FILE", "list"));
@@ -94,8 +87,8 @@ namespace Tests
         [Fact]
         public void FileDirAndListShowEachFile()
         {
-            board.OledCmd("FILE", "write", WriteFile("a", Random(10)));
-            board.OledCmd("FILE", "write", WriteFile("b", Random(20)));
+            board.OledCmd("FILE", "write", WriteFile("a", Board.Random(10)));
+            board.OledCmd("FILE", "write", WriteFile("b", Board.Random(20)));
             Assert.Equal(new[] { "0,B:\\a,10", "1,B:\\b,20" }, Lines("FILE", "dir"));
             Assert.Equal(new[] { "B:\\a,size:10,sum:OK", "B:\\b,size:20,sum:OK", "File Number: 2", "Catalog ID: 0" }, Lines("FILE", "list"));
         }
@@ -108,8 +101,8 @@ namespace Tests
             Assert.False(System.IO.File.Exists(board.File("none.dmp")));
 
             // 20000 bytes go in chunks of 8192, 8192 and 3616, both ways.
-            byte[] data = Random(20000);
-            board.OledCmd("FILE", "write", WriteFile("a", Random(5)));
+            byte[] data = Board.Random(20000);
+            board.OledCmd("FILE", "write", WriteFile("a", Board.Random(5)));
             board.OledCmd("FILE", "write", WriteFile("b", data));
             Assert.Equal(new[] { "OK" }, Lines("FILE", "use", "1"));
             board.OledCmd("FILE", "read", board.File("out"));
@@ -120,7 +113,7 @@ namespace Tests
         [Fact]
         public void FileInitEmptiesTheFlash()
         {
-            board.OledCmd("FILE", "write", WriteFile("a", Random(10)));
+            board.OledCmd("FILE", "write", WriteFile("a", Board.Random(10)));
             Assert.Equal(new[] { "OK" }, Lines("FILE", "init"));
             Assert.Empty(Lines("FILE", "dir"));
             Assert.Equal(new[] { "ERR" }, Lines("FILE", "bogus"));
@@ -130,7 +123,7 @@ namespace Tests
         public void BurnWriteThenStatusReportsTheImage()
         {
             Assert.Equal(new[] { "ERR" }, Lines("BURN"));
-            board.OledCmd("BURN", "write", WriteFile("fw.img", Random(5000)));
+            board.OledCmd("BURN", "write", WriteFile("fw.img", Board.Random(5000)));
             Assert.Equal(new[] { "OK 5000" }, Lines("BURN"));
             Assert.Equal(new[] { "OK 5000" }, Lines("BURN", "status"));
         }

@@ -30,13 +30,6 @@ namespace Tests
             board?.Dispose();
         }
 
-        static byte[] Random(int length)
-        {
-            byte[] data = new byte[length];
-            new Random(length).NextBytes(data);
-            return data;
-        }
-
         [Theory]
         [InlineData("2.01.00", 0, 256, 64, 8192)]
         [InlineData("2.01.00,1", 1, 176, 48, 16896)]
@@ -60,7 +53,7 @@ namespace Tests
         public void FramesKeepTheGbmLayout(string version)
         {
             Connect(version);
-            byte[] gbm = Random(vcommand.frameBufferSize);
+            byte[] gbm = Board.Random(vcommand.frameBufferSize);
             vcommand.VcmdWriteFrame(gbm);
             vcommand.VcmdReadFrame();
             UInt16[,] expected = new UInt16[256, 64];
@@ -105,7 +98,7 @@ namespace Tests
 
         byte[] Firmware(int length, int lengthDelta = 0, int checksumDelta = 0)
         {
-            byte[] image = Random(length);
+            byte[] image = Board.Random(length);
             int mark = length - 100;
             byte[] body = image.Take(mark).ToArray();
             Encoding.ASCII.GetBytes("iWIn").CopyTo(image, mark);
@@ -134,7 +127,7 @@ namespace Tests
         public void SpiFlashWritesAndReadsAFileOverOneChunk()
         {
             Connect();
-            byte[] data = Random(20000);
+            byte[] data = Board.Random(20000);
             files.Write("B:\\slides\\cat", ref data);
             Assert.Equal(0, files.Exist("B:\\slides\\cat"));
             Assert.Equal(data, files.Read("B:\\slides\\cat"));
@@ -160,7 +153,7 @@ namespace Tests
         public void SpiFlashFindsSlidesAndTheVideoAndDeletes()
         {
             Connect();
-            byte[] data = Random(10);
+            byte[] data = Board.Random(10);
             foreach (string name in new[] { "B:\\slides\\cat", "B:\\SlidesShow.scr", "B:\\slides\\dog" })
                 files.Write(name, ref data);
             Assert.Equal(new[] { "cat", "dog" }, files.FindSlides(vcommand.storagePath + "slides"));

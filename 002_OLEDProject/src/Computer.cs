@@ -25,47 +25,52 @@ namespace OLEDProject
             {
                 powerMeter = new PerformanceCounter("Power Meter", "Power", "_Total", true);
             }
-            catch
-            {
-                powerMeter = null;
-            }
+            catch { }
         }
 
         /// <summary>
-        /// The first object that the query returns, read by read; "NA" when there is none or the
-        /// query fails.
+        /// The first object that the query returns, or null when there is none or the query fails.
         /// </summary>
-        private static string Query(string scope, string query, Func<ManagementBaseObject, string> read)
+        private static ManagementBaseObject First(string scope, string query)
         {
             try
             {
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
                     foreach (ManagementBaseObject obj in searcher.Get())
-                        return read(obj);
+                        return obj;
             }
             catch { }
-            return "NA";
+            return null;
+        }
+
+        /// <summary>
+        /// "NA" when the reading fails, as it does for a missing object or counter.
+        /// </summary>
+        private static string Reading(Func<string> read)
+        {
+            try
+            {
+                return read();
+            }
+            catch
+            {
+                return "NA";
+            }
         }
 
         public void Update()
         {
-            HZ = Query(@"root\CIMV2", "SELECT CurrentClockSpeed FROM Win32_Processor", o => o["CurrentClockSpeed"].ToString());
-            Load = Query(@"root\CIMV2", "SELECT LoadPercentage FROM Win32_Processor", o => o["LoadPercentage"].ToString());
+            ManagementBaseObject cpu = First(@"root\CIMV2", "SELECT CurrentClockSpeed, LoadPercentage FROM Win32_Processor");
+            HZ = Reading(() => cpu["CurrentClockSpeed"].ToString());
+            Load = Reading(() => cpu["LoadPercentage"].ToString());
             // Tenths of a kelvin.
-            Temperature = Query(@"root\WMI", "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature",
-                o => (Convert.ToDouble(o["CurrentTemperature"]) / 10 - 273.15).ToString("0"));
+            ManagementBaseObject zone = First(@"root\WMI", "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature");
+            Temperature = Reading(() => (Convert.ToDouble(zone["CurrentTemperature"]) / 10 - 273.15).ToString("0"));
             // Kilobytes free of the total.
-            Memory = Query(@"root\CIMV2", "SELECT FreePhysicalMemory, TotalVisibleMemorySize FROM Win32_OperatingSystem",
-                o => (100 - 100 * Convert.ToDouble(o["FreePhysicalMemory"]) / Convert.ToDouble(o["TotalVisibleMemorySize"])).ToString("0"));
-            try
-            {
-                // The counter gives milliwatts.
-                Power = (powerMeter.NextValue() / 1000).ToString("0");
-            }
-            catch
-            {
-                Power = "NA";
-            }
+            ManagementBaseObject os = First(@"root\CIMV2", "SELECT FreePhysicalMemory, TotalVisibleMemorySize FROM Win32_OperatingSystem");
+            Memory = Reading(() => (100 - 100 * Convert.ToDouble(os["FreePhysicalMemory"]) / Convert.ToDouble(os["TotalVisibleMemorySize"])).ToString("0"));
+            // The counter gives milliwatts.
+            Power = Reading(() => (powerMeter.NextValue() / 1000).ToString("0"));
         }
     }
 }

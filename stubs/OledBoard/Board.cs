@@ -206,8 +206,12 @@ class Board
             byte[] data = null;
             if (version[0] == '2')
                 data = flash.FirstOrDefault(f => f != null && f.Name == "B:\\" + path)?.Data;
-            else if (disk != null && File.Exists(Path.Combine(disk, path.Replace('\\', '/'))))
-                data = File.ReadAllBytes(Path.Combine(disk, path.Replace('\\', '/')));
+            else if (disk != null)
+            {
+                string file = Path.Combine(disk, path.Replace('\\', '/'));
+                if (File.Exists(file))
+                    data = File.ReadAllBytes(file);
+            }
             if (data != null)
                 Array.Copy(data, frame, Math.Min(data.Length, frame.Length));
         }
