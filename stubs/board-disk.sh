@@ -16,6 +16,13 @@ disk=$(cd "$1" && pwd)
 shift
 root=/mnt
 mount -t tmpfs root "$root"
+# With NOT_READY_DRIVE set, a small drive that can't be read (a mount hidden under another one; its
+# size throws, as an empty card reader's does) comes before the board's disk.
+if [ -n "$NOT_READY_DRIVE" ]; then
+    mkdir -p "$root/reader/slot"
+    mount -t tmpfs -o size=1m slot "$root/reader/slot"
+    mount -t tmpfs reader "$root/reader"
+fi
 # The board's disk comes right after the new root, before any other small file system.
 mkdir "$root/oled"
 mount -t tmpfs -o size=2m oled "$root/oled"

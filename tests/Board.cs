@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
+using System.Threading;
 
 namespace Tests
 {
@@ -21,10 +23,41 @@ namespace Tests
 
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "oled-" + Guid.NewGuid().ToString("N"));
         public readonly string Pnp;
+        SerialPort port;
 
         public Board(string version = "2.01.00")
         {
             Pnp = Run("bash", new[] { Path.Combine(Stubs, "start-board.sh"), Dir, version }, null).Output.Trim();
+        }
+
+        /// <summary>
+        /// A board played by the test in place of the stand-in, on the same pty pair: each command
+        /// line gets the pieces that answer gives for it (none for null), sent 50 ms apart.
+        /// </summary>
+        public Board(Func<string, string[]> answer)
+        {
+            Directory.CreateDirectory(Dir);
+            Process socat = Process.Start("socat", new[] { "pty,raw,echo=0,link=" + File("COM5"), "pty,raw,echo=0,link=" + File("board") });
+            System.IO.File.WriteAllText(File("pids"), socat.Id + "\n");
+            while (!System.IO.File.Exists(File("board")) || !System.IO.File.Exists(File("COM5")))
+                Thread.Sleep(100);
+            port = new SerialPort(File("board"));
+            port.Open();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        foreach (string piece in answer(port.ReadLine()) ?? new string[0])
+                        {
+                            port.Write(piece);
+                            Thread.Sleep(50);
+                        }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            Pnp = File("pnp");
+            System.IO.File.WriteAllText(Pnp, "USB\\VID_0416&PID_DC01\\OLED0\tUSB Serial Device (" + File("COM5") + ") (COM5)\n");
         }
 
         static string FindRoot()
@@ -79,6 +112,7 @@ namespace Tests
 
         public void Dispose()
         {
+            port?.Close();
             foreach (string pid in System.IO.File.ReadAllLines(File("pids")))
                 try { Process.GetProcessById(int.Parse(pid)).Kill(); } catch (ArgumentException) { }
             Directory.Delete(Dir, true);

@@ -16,6 +16,17 @@ namespace Tests
         public void SyncFlushesTheDisk()
         {
             Assert.Equal("Flushed: /oled\n\n", board.OledCmdOnDisk("sync").Output);
+            // A drive that is not ready, listed first, is passed over (board-disk.sh reads this
+            // variable; no other test runs it).
+            System.Environment.SetEnvironmentVariable("NOT_READY_DRIVE", "1");
+            try
+            {
+                Assert.Equal("Flushed: /oled\n\n", board.OledCmdOnDisk("sync").Output);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("NOT_READY_DRIVE", null);
+            }
         }
 
         [Fact]

@@ -111,6 +111,37 @@ namespace Tests
         }
 
         [Fact]
+        public void FileRepliesInPiecesAreReadWhole()
+        {
+            using Board pieces = new Board(line => line switch
+            {
+                "TEST version" => new[] { "2.01.00\0" },
+                "FILE info" => new[] { "B:\\cat,size:", "20000,sum:OK\0" },
+                _ => null
+            });
+            Assert.Equal(("B:\\cat,size:20000,sum:OK\n", 0), pieces.OledCmd("FILE", "info"));
+        }
+
+        [Fact]
+        public void FileReadWithAMissingOrShortChunkDumpsNothing()
+        {
+            int reads = 0;
+            using Board broken = new Board(line => line switch
+            {
+                "TEST version" => new[] { "2.01.00\0" },
+                "FILE info" => new[] { "B:\\cat,size:100,sum:OK\0" },
+                // 50 of the 100 bytes the first time, nothing the second.
+                "FILE read" => ++reads == 1 ? new[] { new string('x', 50) } : null,
+                _ => null
+            });
+            foreach (string name in new[] { "short", "missing" })
+            {
+                Assert.Equal(("", 0), broken.OledCmd("FILE", "read", broken.File(name)));
+                Assert.False(System.IO.File.Exists(broken.File(name + ".dmp")));
+            }
+        }
+
+        [Fact]
         public void FileInitEmptiesTheFlash()
         {
             board.OledCmd("FILE", "write", WriteFile("a", Board.Random(10)));

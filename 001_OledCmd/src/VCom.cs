@@ -34,7 +34,8 @@ namespace OledCmd
 						try
 						{
 							// The first drive under 4 MiB (4,194,304 bytes) is taken as the board
-							// storage. A drive that throws on TotalSize ends the search.
+							// storage. A drive that throws on TotalSize, such as one not ready, is
+							// skipped.
 							if (drive_info.TotalSize < (4096 * 1024))
 							{
 								storageDev = drive_info;
@@ -44,7 +45,6 @@ namespace OledCmd
 						}
 						catch
 						{
-							break;
 						}
 					}
 					// Return available COM port. (e.g. "COM5")
@@ -141,7 +141,7 @@ namespace OledCmd
 		byte[] ReadAsync(int expect_bytes = 64, int timeout = 100)
 		{
 			// The buffer is at least 64 bytes larger than expected, or 256, so a read that
-			// overshoots expect_bytes still fits.
+			// overshoots expect_bytes a little still fits; a longer one is cut to the buffer.
 			byte[] array_buf = new byte[(expect_bytes > 256) ? (expect_bytes + 64) : 256];
 			int rd_cnt = 0;
 			// timeout counts polls, and only empty polls sleep, so the default waits about 1 s of
@@ -151,6 +151,7 @@ namespace OledCmd
 				int bytes = serialPort.BytesToRead;
 				if (bytes > 0)
 				{
+					if (bytes > array_buf.Length - rd_cnt) bytes = array_buf.Length - rd_cnt;
 					serialPort.Read(array_buf, rd_cnt, bytes);
 					rd_cnt += bytes;
 					if (rd_cnt >= expect_bytes) break;
@@ -180,9 +181,11 @@ namespace OledCmd
 			_Command("TEST", test_str);
 			byte[] rcv_buf = new byte[256];
 			Thread.Sleep(20);
-			int rcv_cnt = serialPort.Read(rcv_buf, 0, 68);
+			int rcv_cnt = 0;
+			// Reads until the reply's zero byte has arrived; the reply is cut at it.
+			while (rcv_cnt < 68 && Array.IndexOf(rcv_buf, (byte)0, 0, rcv_cnt) < 0)
+				rcv_cnt += serialPort.Read(rcv_buf, rcv_cnt, 68 - rcv_cnt);
 			int i = 0;
-			// The reply is cut at the first zero byte.
 			while (rcv_buf[i] != 0)
 				i++;
 			return ASCIIEncoding.ASCII.GetString(rcv_buf, 0, i);
@@ -330,9 +333,9 @@ namespace OledCmd
 					rcv_cnt += rd_cnt;
 					if (rcv_cnt >= 192)
 						return ASCIIEncoding.ASCII.GetString(rcv_buf, 0, rcv_cnt);
-					while (last_cnt < rcv_cnt)
+					while (last_cnt < rcv_cnt && rcv_buf[last_cnt] != 0)
 						last_cnt++;
-					if (rcv_buf[last_cnt] == 0)
+					if (last_cnt < rcv_cnt)
 						return ASCIIEncoding.ASCII.GetString(rcv_buf, 0, last_cnt);
 				}
 				else
@@ -356,6 +359,9 @@ namespace OledCmd
 			{
 				_Command("FILE read");
 				byte[] buf = ReadAsync((fsize - p) >= 8192 ? 8192 : (fsize - p));
+				// A chunk that is missing or not of its size fails the whole read.
+				if (buf == null || buf.Length != ((fsize - p) >= 8192 ? 8192 : (fsize - p)))
+					return null;
 				buf.CopyTo(data, p);
 				_Command("FILE next");
 				Thread.Sleep(80);
@@ -375,6 +381,7 @@ namespace OledCmd
 				int rd_cnt = serialPort.BytesToRead;
 				if (rd_cnt > 0)
 				{
+					if (rd_cnt > rcv_buf.Length) rd_cnt = rcv_buf.Length;
 					serialPort.Read(rcv_buf, 0, rd_cnt);
 					string seg = ASCIIEncoding.ASCII.GetString(rcv_buf, 0, rd_cnt);
 					str += seg;
