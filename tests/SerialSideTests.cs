@@ -1,14 +1,17 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using OLEDProject;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// 002_OLEDProject's serial side, VcomCommands and SpiFlash as they are, joined as MainWindow
-    /// joins them, against a generation-2 board stand-in found through PNP_DEVICES.
+    /// 002_OLEDProject's serial side, VcomCommands, SpiFlash and ConfigFiles as they are, joined as
+    /// MainWindow joins them, against a generation-2 board stand-in (or a board played by the test)
+    /// found through PNP_DEVICES.
     /// </summary>
     public class SerialSideTests : IDisposable
     {
@@ -16,9 +19,11 @@ namespace Tests
         VcomCommands vcommand;
         SpiFlash files;
 
-        void Connect(string version = "2.01.00")
+        void Connect(string version = "2.01.00") => Connect(new Board(version));
+
+        void Connect(Board board)
         {
-            board = new Board(version);
+            this.board = board;
             Environment.SetEnvironmentVariable("PNP_DEVICES", board.Pnp);
             vcommand = new VcomCommands();
             files = new SpiFlash(ref vcommand);
@@ -76,6 +81,28 @@ namespace Tests
             Array.Clear(vcommand.frame);
             vcommand.VcmdReadFrame();
             Assert.Equal(expected, vcommand.frame);
+        }
+
+        [Fact]
+        public void AMalformedVersionLeavesThePortClosed()
+        {
+            Connect(new Board(line => line == "TEST version" ? new[] { "2.01.00,x\0" } : null));
+            Assert.False(vcommand.ComReady());
+            string pty = File.ResolveLinkTarget(board.File("COM5"), true).FullName;
+            Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"), fd => new FileInfo(fd).LinkTarget == pty);
+        }
+
+        [Fact]
+        public void MissingRepliesFailWithoutHoldingThePort()
+        {
+            int reads = 0;
+            // 50 of the 100 bytes the first time, nothing the second; no catalog.
+            Connect(new Board(line => line == "TEST version" ? new[] { "2.01.00\0" }
+                : line == "FILE read" && ++reads == 1 ? new[] { new string('x', 50) } : null));
+            Assert.Null(vcommand.FileRead(100));
+            Assert.Null(vcommand.FileRead(100));
+            Assert.Equal("\n", vcommand.FileList());
+            Assert.True(Task.Run(() => vcommand.Command("STOP")).Wait(5000));
         }
 
         [Fact]
@@ -138,6 +165,32 @@ namespace Tests
         }
 
         [Fact]
+        public void SpiFlashReadsAnInfoReplyThatComesInPieces()
+        {
+            Connect(new Board(line => line switch
+            {
+                "TEST version" => new[] { "2.01.00\0" },
+                "FILE dir" => new[] { "0,B:\\cat,5\r\n***" },
+                "FILE use 0" => new[] { "OK\0" },
+                "FILE info" => new[] { "B:\\cat,size:", "5,sum:OK\0" },
+                "FILE read" => new[] { "hello" },
+                _ => null
+            }));
+            Assert.Equal(Encoding.ASCII.GetBytes("hello"), files.Read("B:\\cat"));
+        }
+
+        [Fact]
+        public void SpiFlashFindsSlidesPastOneKibibyteOfListing()
+        {
+            Connect();
+            byte[] data = Board.Random(10);
+            string[] names = Enumerable.Range(0, 20).Select(i => i + new string('x', 100)).ToArray();
+            foreach (string name in names)
+                files.Write("B:\\slides\\" + name, ref data);
+            Assert.Equal(names, files.FindSlides("B:\\slides"));
+        }
+
+        [Fact]
         public void SpiFlashKeepsOneCopyOfAName()
         {
             Connect();
@@ -166,6 +219,19 @@ namespace Tests
             files.Delete("B:\\slides\\none");
             Assert.Equal(new[] { "dog" }, files.FindSlides(vcommand.storagePath + "slides"));
             Assert.Equal(-1, files.Exist("B:\\slides\\cat"));
+        }
+
+        [Fact]
+        public void ScriptsWithAShortFirstWordStillParse()
+        {
+            Connect();
+            ConfigFiles config = new ConfigFiles(ref vcommand, ref files);
+            Assert.True(config.SlidesShowUpdate("GO 1\nSLEEP 9\nSLIDE a 2 3\n"));
+            Assert.True(config.TextShowUpdate("GO 1\nFONT 2\n"));
+            Assert.Equal((9, 2, 3, 2), (config.slides_interval, config.slides_mode, config.slides_fading, config.text_font));
+            // The stored scripts are read again as the window program starts.
+            config = new ConfigFiles(ref vcommand, ref files);
+            Assert.Equal((9, 2), (config.slides_interval, config.text_font));
         }
 
         [Fact]

@@ -48,6 +48,7 @@ namespace OLEDProject
                 // silently and dest is left as it was.
                 if (usbFree < (fileSize + 1024))
                 {
+                    fs.Close();
                     return;
                 }
 
@@ -317,8 +318,8 @@ namespace OLEDProject
                 if (parameters.Length <= 1)
                     continue;
 
-                // The first token needs at least four characters for Substring.
-                switch (parameters[0].Substring(0, 4))
+                // A first token shorter than four characters matches no keyword.
+                switch (parameters[0].Substring(0, Math.Min(4, parameters[0].Length)))
                 {
                     case "SLEE":
                         if (read_flags[0] == false)
@@ -455,7 +456,7 @@ namespace OLEDProject
                 if (parameters.Length <= 1)
                     continue;
 
-                switch (parameters[0].Substring(0, 4))
+                switch (parameters[0].Substring(0, Math.Min(4, parameters[0].Length)))
                 {
                     case "FONT":
                         if (read_flags[0] == false)
@@ -544,7 +545,7 @@ namespace OLEDProject
                 if (parameters.Length <= 1)
                     continue;
 
-                switch (parameters[0].Substring(0, 4))
+                switch (parameters[0].Substring(0, Math.Min(4, parameters[0].Length)))
                 {
                     case "TIME":
                         if (read_flags[0] == false)
@@ -665,7 +666,7 @@ namespace OLEDProject
                 if (parameters.Length <= 2)
                     continue;
 
-                switch (parameters[0].Substring(0, 4))
+                switch (parameters[0].Substring(0, Math.Min(4, parameters[0].Length)))
                 {
                     case "VIDE":
                         if (vcom.version[0] == '2')
@@ -772,7 +773,9 @@ namespace OLEDProject
                     startInfo.CreateNoWindow = true;
 
                     Process process = Process.Start(startInfo);
+                    process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
+                    process.Close();
                 }
             }
         }

@@ -20,6 +20,7 @@ using Forms = System.Windows.Forms;
 using WinMediaDecoder = System.Windows.Media.MediaPlayer;
 using Brush = System.Windows.Media.Brush;
 using System.Configuration;
+using System.Linq;
 
 
 
@@ -169,10 +170,12 @@ namespace OLEDProject
 
         private void NotifyIcon1111_Click()
         {
+            nIcon.DoubleClick -= new EventHandler(NotifyIcon1_Click);
             nIcon.DoubleClick += new EventHandler(NotifyIcon1_Click);
             nIconMenuItem1.Index = 0;
             nIconMenuItem1.Text = Properties.Resources.EXIT;
             this.nIconMenu.MenuItems.Add(nIconMenuItem1);
+            this.nIconMenuItem1.Click -= new System.EventHandler(this.nIconMenuItem1_Click);
             this.nIconMenuItem1.Click += new System.EventHandler(this.nIconMenuItem1_Click);
             nIcon.ContextMenu = nIconMenu;
         }
@@ -182,6 +185,11 @@ namespace OLEDProject
             Show();
             WindowState = WindowState.Normal;
             Activate();
+            // Closing to the tray stopped the timers; they run again as at start.
+            if (vcommand.ComReady())
+                pollingTimer.Start();
+            else
+                usbConnectTimer.Start();
         }
 
         private void nIconMenuItem1_Click(object sender, EventArgs e)
@@ -472,6 +480,7 @@ namespace OLEDProject
                 int bw = vcommand.oledWidth;
                 int bh = vcommand.oledHeight;
                 Drawing.Bitmap resizebitmap = Utility.ResizeImage(bmp1, bw, bh, (bool)KeepRatioCheckBox.IsChecked);
+                bmp1.Dispose();
                 if (vcommand.hardwareId > 0)
                 {
                     for (int j = 0; j < vcommand.oledHeight; j++)
@@ -670,9 +679,9 @@ namespace OLEDProject
                 {
                     return;
                 }
-                // Saving is refused when the storage drive's total size is under one frame plus
+                // Saving is refused when the storage drive's free space is under one frame plus
                 // 1024 bytes.
-                if (vcommand.storageDev.TotalSize < vcommand.frameBufferSize + 1024)
+                if (vcommand.storageDev.TotalFreeSpace < vcommand.frameBufferSize + 1024)
                 {
                     System.Windows.MessageBox.Show(Properties.Resources.STOP);
                     SlidesTab_Loaded();
@@ -1470,13 +1479,13 @@ namespace OLEDProject
             switch (FeatureTab.SelectedIndex)
             {
                 case (int)ConfigFiles.DEMO_TYPE.slides:
-                    config.fix_ratio = (bool)KeepRatioCheckBox.IsChecked ? 0 : 1;
+                    config.fix_ratio = (bool)KeepRatioCheckBox.IsChecked ? 1 : 0;
                     // Both keep-ratio boxes are kept set to the same value.
-                    RatioCheckBox.IsChecked = KeepRatioCheckBox.IsChecked = !(config.fix_ratio == 1);
+                    RatioCheckBox.IsChecked = KeepRatioCheckBox.IsChecked = (config.fix_ratio == 1);
                     break;
                 case (int)ConfigFiles.DEMO_TYPE.video:
-                    config.fix_ratio = (bool)RatioCheckBox.IsChecked ? 0 : 1;
-                    KeepRatioCheckBox.IsChecked = RatioCheckBox.IsChecked = !(config.fix_ratio == 1);
+                    config.fix_ratio = (bool)RatioCheckBox.IsChecked ? 1 : 0;
+                    KeepRatioCheckBox.IsChecked = RatioCheckBox.IsChecked = (config.fix_ratio == 1);
                     break;
                 default:
                     break;
@@ -1511,6 +1520,14 @@ namespace OLEDProject
 
             // Seek to first frame
             SeekToNextThumbnailPosition();
+        }
+
+        // A file the player cannot open ends the conversion as the last capture does.
+        private void HandleMediaPlayerMediaFailed(object sender, ExceptionEventArgs e)
+        {
+            SetProcessing(this, false);
+            convertFs.Close();
+            ConvertGavButton.IsEnabled = true;
         }
 
         private void HandleMediaPlayerChanged(object sender, EventArgs e)
@@ -1556,6 +1573,7 @@ namespace OLEDProject
             var memoryStream = new System.IO.MemoryStream();
             encoder.Frames.Add(BitmapFrame.Create((BitmapSource)image.Source));
             encoder.Save(memoryStream);
+            memoryStream.Position = 0;
             System.Drawing.Image returnImage = System.Drawing.Image.FromStream(memoryStream);
             return returnImage;
         }
@@ -1566,7 +1584,7 @@ namespace OLEDProject
             // watchdog is written even when no Changed event arrived.
             ImageSource thumbnailSource = RenderBitmapAndCapturePixels(framePixels);
 
-            if (forceCapture || framePixels != previousFramePixels)
+            if (forceCapture || !framePixels.SequenceEqual(previousFramePixels))
             {
                 // Progress is the share of positions already dequeued. With 50 positions and 49
                 // left it reads 1 + 2 = 3.
@@ -1633,6 +1651,7 @@ namespace OLEDProject
         {
             _mediaPlayer.MediaOpened += HandleMediaPlayerMediaOpened;
             _mediaPlayer.Changed += HandleMediaPlayerChanged;
+            _mediaPlayer.MediaFailed += HandleMediaPlayerMediaFailed;
 
 
             // The DispatcherTimer is used to force capture a thumbnail 

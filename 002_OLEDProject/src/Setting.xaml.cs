@@ -154,7 +154,8 @@ namespace OLEDProject
             // These two texts are set from code, not bound, so they are reassigned after the
             // culture change.
             OLEDClose.Content = (oled_on == 1) ? Properties.Resources.LEDOn : Properties.Resources.LEDOff;
-            UsbDiskButton.Content = (!usb_disk_off)? Properties.Resources.USBDiskon : Properties.Resources.USBDiskoff;
+            if (vcom.version != null && vcom.version[0] == '1') UsbDiskButton.Content = (!usb_disk_off) ? Properties.Resources.USBDiskoff : Properties.Resources.USBDiskon;
+            else UsbDiskButton.Content = "Reset OLED Board";
         }
 
         /// <summary>
@@ -221,7 +222,7 @@ namespace OLEDProject
             {
                 string fwfilepath = Path.GetFileName(uprading_file.FileName);
                 int checksum = 0;
-                FileStream upgradingfile = new FileStream(uprading_file.FileName.ToString(), FileMode.Open, FileAccess.ReadWrite);
+                FileStream upgradingfile = new FileStream(uprading_file.FileName.ToString(), FileMode.Open, FileAccess.Read);
                 int totalsize = (int)upgradingfile.Length;
                 byte[] buf = new byte[totalsize];
                 byte[] buftail = new byte[4];

@@ -39,9 +39,11 @@ namespace OLEDProject
             srcRect.Y = (int)loc.Y;
             // Source and destination are both 256x64, the window size, so the strip is copied 1:1
             // without scaling. result stays null until the first mouse move.
+            result?.Dispose();
             result = new System.Drawing.Bitmap(256, 64);
             System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(result);
             g.DrawImage(screenBmp, destRect, srcRect, System.Drawing.GraphicsUnit.Pixel);
+            g.Dispose();
             image.Source = Utility.BitmapToImageSource(result);
         }
        
@@ -78,6 +80,7 @@ namespace OLEDProject
 
             System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(screenBmp);
             g.CopyFromScreen(0, 0, 0, 0, screenBmp.Size);
+            g.Dispose();
         }
 
         private void Window_MouseMove(object sender, MouseEventArgs e)

@@ -34,13 +34,20 @@ namespace OLEDProject
                 return bitmapImage;
             }
         }
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public static BitmapSource ConvertBitmap(Bitmap source)
         {
-            return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                          source.GetHbitmap(),
+            // The GDI bitmap is copied into the source, then deleted.
+            IntPtr hbitmap = source.GetHbitmap();
+            BitmapSource bitmapSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
+                          hbitmap,
                           IntPtr.Zero,
                           Int32Rect.Empty,
                           BitmapSizeOptions.FromEmptyOptions());
+            DeleteObject(hbitmap);
+            return bitmapSource;
         }
 
         public static Bitmap BitmapFromSource(BitmapSource bitmapsource)
@@ -51,7 +58,9 @@ namespace OLEDProject
                 BitmapEncoder enc = new BmpBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bitmapsource));
                 enc.Save(outStream);
-                bitmap = new Bitmap(outStream);
+                // Copied, so the bitmap does not need the stream after it is disposed.
+                using (Bitmap streamed = new Bitmap(outStream))
+                    bitmap = new Bitmap(streamed);
             }
             return bitmap;
         }
@@ -139,6 +148,7 @@ namespace OLEDProject
             MemoryStream ms = new MemoryStream();
             encoder.Frames.Add(BitmapFrame.Create((BitmapSource)image.Source));
             encoder.Save(ms);
+            ms.Position = 0;
             System.Drawing.Image ig = System.Drawing.Image.FromStream(ms);
 
             return ig;

@@ -125,7 +125,7 @@ namespace OLEDProject
             }
             catch
             {
-                serialPort = null;
+                Close();
             }
             return false;
         }
@@ -191,7 +191,7 @@ namespace OLEDProject
                 int bytesToRead = serialPort.BytesToRead;
                 if (bytesToRead>0)
                 {
-                    serialPort.Read(readBuffer, recv_bytes, bytesToRead > readBuffer.Length ? readBuffer.Length : bytesToRead);
+                    serialPort.Read(readBuffer, recv_bytes, bytesToRead > readBuffer.Length - recv_bytes ? readBuffer.Length - recv_bytes : bytesToRead);
                     recv_bytes += bytesToRead;
                     if (recv_bytes >= expect_bytes) break;
                 }
@@ -230,9 +230,11 @@ namespace OLEDProject
             _Command("TEST", test_str);
             byte[] readBuffer = new byte[256];
             Thread.Sleep(20);
-            // One read of up to 68 bytes after a 20 ms wait; the reply ends at the first zero
-            // byte.
-            int bytesRead = serialPort.Read(readBuffer, 0, 4 + 64);
+            // Reads up to 68 bytes after a 20 ms wait, until the reply's zero byte has arrived; the
+            // reply ends at the first zero byte.
+            int bytesRead = 0;
+            while (bytesRead < 4 + 64 && Array.IndexOf(readBuffer, (byte)0, 0, bytesRead) < 0)
+                bytesRead += serialPort.Read(readBuffer, bytesRead, 4 + 64 - bytesRead);
             if (bytesRead > 0)
             {
                 int i = 0;
@@ -329,7 +331,7 @@ namespace OLEDProject
             _Command("FRAM", "r");
             int rcvd_count = 0;
             int retry = 0;
-            while (rcvd_count < frameBufferSize && retry<200)
+            while (serialPort != null && rcvd_count < frameBufferSize && retry<200)
             {
                 int nBytes = serialPort.BytesToRead;
                 if (nBytes > 0)
@@ -397,13 +399,13 @@ namespace OLEDProject
                 }
                 // Sent one row per write; both buffer sizes are exact multiples of columnSize
                 // (176x96, 64x128).
-                for (int s = 0; s < frameBufferSize; s += columnSize)
+                for (int s = 0; serialPort != null && s < frameBufferSize; s += columnSize)
                     serialPort.Write(byteBuffer, s, columnSize);
             }
             else {
                 // A caller-supplied buffer must already be in device layout and hold at least
                 // frameBufferSize bytes.
-                for (int s = 0; s < frameBufferSize; s += columnSize)
+                for (int s = 0; serialPort != null && s < frameBufferSize; s += columnSize)
                     serialPort.Write(output, s, columnSize);
             }
             m.ReleaseMutex();
@@ -442,7 +444,7 @@ namespace OLEDProject
             var checksum = 0;
             // The minimum length puts the search start at 3840 or later, so a found marker never
             // has index 0 and mark_index > 0 means "found"; the first match wins.
-            for (i = data.Length - 256; i < data.Length; i++)
+            for (i = data.Length - 256; i < data.Length - 11; i++)
                 if ((data[i] == 'i') && (data[i + 1] == 'W') && (data[i + 2] == 'I') && (data[i + 3] == 'n'))
                 {
                     mark_index = i;
@@ -487,11 +489,11 @@ namespace OLEDProject
                         m.ReleaseMutex();
                         return System.Text.Encoding.ASCII.GetString(readBuffer, 0, rcvd_total);
                     }
-                    while (rcvd_count < rcvd_total)
+                    while (rcvd_count < rcvd_total && readBuffer[rcvd_count] != 0)
                     {
                         rcvd_count++;
                     }
-                    if (readBuffer[rcvd_count] == 0)
+                    if (rcvd_count < rcvd_total)
                     {
                         m.ReleaseMutex();
                         return System.Text.Encoding.ASCII.GetString(readBuffer, 0, rcvd_count);
@@ -517,7 +519,14 @@ namespace OLEDProject
                 int count = (len - i >= 8192) ? 8192 : (len -i);
 
                 _Command("FILE read");
-                Array.Copy(ReadAsync(count, 20), 0, buffer, i, count);
+                byte[] chunk = ReadAsync(count, 20);
+                // A block that is missing or not of its size fails the whole read.
+                if (chunk == null || chunk.Length != count)
+                {
+                    m.ReleaseMutex();
+                    return null;
+                }
+                Array.Copy(chunk, 0, buffer, i, count);
                 Thread.Sleep(50);
 
                 _Command("FILE next");
@@ -537,7 +546,7 @@ namespace OLEDProject
             _Command("FILE dir");
             while (serialPort != null && delay > 0)
             {
-                int nBytes = serialPort.BytesToRead;
+                int nBytes = serialPort.BytesToRead > buf.Length ? buf.Length : serialPort.BytesToRead;
                 if (nBytes > 0)
                 {
                     serialPort.Read(buf, 0, nBytes);
@@ -566,6 +575,7 @@ namespace OLEDProject
                 int count = (data.Length - i >= 8192) ? 8192 : (data.Length - i);
 
                 _Command("FILE write");
+                if (serialPort == null) break;
 
                 for (int j = 0; j < count; j += 256)
                 {
@@ -584,7 +594,7 @@ namespace OLEDProject
             // pauses.
             _Command("BURN write "+total_len.ToString());
 
-            for (int j = 0; j < total_len; j += 64)
+            for (int j = 0; serialPort != null && j < total_len; j += 64)
             {
                 serialPort.Write(data, j, (total_len - j >= 64) ? 64 : (total_len - j));
             }
@@ -619,7 +629,7 @@ namespace OLEDProject
             _Command("FILE", "list");
             string flist = "\n";
             byte[] cat = ReadAsync(53, 20);
-            if (cat.Length >= 52)
+            if (cat != null && cat.Length >= 52)
             {
                 int i, num_files;
                 byte[] cat_data = ConvertCatalog(cat);
