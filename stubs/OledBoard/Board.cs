@@ -28,6 +28,8 @@ class Board
     }
 
     readonly Stream port;
+    // Reads go through a buffer: byte by byte from the port, a 100-character line took over 100 ms.
+    readonly Stream input;
     readonly string version;
     readonly string disk;
     readonly byte[] parameters = (byte[])NewParameters.Clone();
@@ -41,6 +43,7 @@ class Board
     Board(Stream port, string version, string disk)
     {
         this.port = port;
+        input = new BufferedStream(port);
         this.version = version;
         this.disk = disk;
         int comma = version.IndexOf(',');
@@ -58,7 +61,7 @@ class Board
 
     byte ReadByte()
     {
-        int b = port.ReadByte();
+        int b = input.ReadByte();
         if (b < 0)
             Environment.Exit(0);
         return (byte)b;
@@ -69,7 +72,7 @@ class Board
         byte[] data = new byte[count];
         for (int done = 0; done < count;)
         {
-            int n = port.Read(data, done, count - done);
+            int n = input.Read(data, done, count - done);
             if (n <= 0)
                 Environment.Exit(0);
             done += n;
