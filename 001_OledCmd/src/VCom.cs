@@ -358,9 +358,10 @@ namespace OledCmd
 			for (int p = 0; p < fsize; p += 8192)
 			{
 				_Command("FILE read");
-				byte[] buf = ReadAsync((fsize - p) >= 8192 ? 8192 : (fsize - p));
+				int count = (fsize - p) >= 8192 ? 8192 : (fsize - p);
+				byte[] buf = ReadAsync(count);
 				// A chunk that is missing or not of its size fails the whole read.
-				if (buf == null || buf.Length != ((fsize - p) >= 8192 ? 8192 : (fsize - p)))
+				if (buf == null || buf.Length != count)
 					return null;
 				buf.CopyTo(data, p);
 				_Command("FILE next");

@@ -546,7 +546,8 @@ namespace OLEDProject
             _Command("FILE dir");
             while (serialPort != null && delay > 0)
             {
-                int nBytes = serialPort.BytesToRead > buf.Length ? buf.Length : serialPort.BytesToRead;
+                int nBytes = serialPort.BytesToRead;
+                if (nBytes > buf.Length) nBytes = buf.Length;
                 if (nBytes > 0)
                 {
                     serialPort.Read(buf, 0, nBytes);
