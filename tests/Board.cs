@@ -18,7 +18,7 @@ namespace Tests
         public static readonly string Root = FindRoot();
         static readonly string Stubs = Path.Combine(Root, "stubs");
         // tests/bin/<configuration>/net10.0: OledCmd is built in the same configuration.
-        public static readonly string OledCmdDll = Path.Combine(Root, "001_OledCmd", "bin",
+        public static readonly string OledCmdDll = Path.Combine(Root, "OledCmd", "bin",
             Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(AppContext.BaseDirectory))), "net10.0", "OledCmd.dll");
 
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "oled-" + Guid.NewGuid().ToString("N"));

@@ -6,7 +6,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// 001_OledCmd's commands against a generation-2 board stand-in.
+    /// OledCmd's commands against a generation-2 board stand-in.
     /// </summary>
     public class OledCmdTests : IDisposable
     {

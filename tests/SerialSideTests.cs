@@ -9,7 +9,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// 002_OLEDProject's serial side, VcomCommands, SpiFlash and ConfigFiles as they are, joined as
+    /// OLEDProject's serial side, VcomCommands, SpiFlash and ConfigFiles as they are, joined as
     /// MainWindow joins them, against a generation-2 board stand-in (or a board played by the test)
     /// found through PNP_DEVICES.
     /// </summary>
