@@ -17,7 +17,6 @@ using Microsoft.Win32.SafeHandles;
 using System.Windows.Media;
 using Drawing = System.Drawing;
 using Forms = System.Windows.Forms;
-using WinMediaDecoder = System.Windows.Media.MediaPlayer;
 using Brush = System.Windows.Media.Brush;
 using System.Configuration;
 using System.Linq;
@@ -28,7 +27,7 @@ namespace OLEDProject
 {
     public partial class MainWindow : Window
     {
-        private WinMediaDecoder _mediaPlayer = new WinMediaDecoder();
+        private MediaPlayer _mediaPlayer = new MediaPlayer();
         private Queue<TimeSpan> _positionsToThumbnail = new Queue<TimeSpan>();
         private DispatcherTimer _watchdogTimer = new DispatcherTimer();
         private DispatcherTimer videoTimer = new DispatcherTimer();
@@ -38,7 +37,7 @@ namespace OLEDProject
             Visible = true
         };
         private Forms.ContextMenu nIconMenu = new Forms.ContextMenu();
-        private Forms.MenuItem nIconMenuItem1 = new Forms.MenuItem();
+        private Forms.MenuItem nIconExitItem = new Forms.MenuItem();
         private VcomCommands vcommand;
         private ConfigFiles config;
         private SpiFlash files;
@@ -164,23 +163,23 @@ namespace OLEDProject
             if (strArr.Length == 2)
             {
                 WindowState = WindowState.Minimized;
-                NotifyIcon1111_Click();
+                SetupTrayIcon();
             }
         }
 
-        private void NotifyIcon1111_Click()
+        private void SetupTrayIcon()
         {
-            nIcon.DoubleClick -= new EventHandler(NotifyIcon1_Click);
-            nIcon.DoubleClick += new EventHandler(NotifyIcon1_Click);
-            nIconMenuItem1.Index = 0;
-            nIconMenuItem1.Text = Properties.Resources.EXIT;
-            this.nIconMenu.MenuItems.Add(nIconMenuItem1);
-            this.nIconMenuItem1.Click -= new System.EventHandler(this.nIconMenuItem1_Click);
-            this.nIconMenuItem1.Click += new System.EventHandler(this.nIconMenuItem1_Click);
+            nIcon.DoubleClick -= new EventHandler(NotifyIcon_DoubleClick);
+            nIcon.DoubleClick += new EventHandler(NotifyIcon_DoubleClick);
+            nIconExitItem.Index = 0;
+            nIconExitItem.Text = Properties.Resources.EXIT;
+            this.nIconMenu.MenuItems.Add(nIconExitItem);
+            this.nIconExitItem.Click -= new System.EventHandler(this.nIconExitItem_Click);
+            this.nIconExitItem.Click += new System.EventHandler(this.nIconExitItem_Click);
             nIcon.ContextMenu = nIconMenu;
         }
 
-        private void NotifyIcon1_Click(object sender, EventArgs e)
+        private void NotifyIcon_DoubleClick(object sender, EventArgs e)
         {
             Show();
             WindowState = WindowState.Normal;
@@ -192,7 +191,7 @@ namespace OLEDProject
                 usbConnectTimer.Start();
         }
 
-        private void nIconMenuItem1_Click(object sender, EventArgs e)
+        private void nIconExitItem_Click(object sender, EventArgs e)
         {
             CloseDevice();
             nIcon.Visible = false;
@@ -246,7 +245,7 @@ namespace OLEDProject
             pollingTimer.Stop();
             usbConnectTimer.Stop();
             this.WindowState = WindowState.Minimized;
-            NotifyIcon1111_Click();
+            SetupTrayIcon();
             this.Hide();
         }
 
