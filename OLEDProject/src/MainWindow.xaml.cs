@@ -366,10 +366,6 @@ namespace OLEDProject
         }
         private void LedPowerBtn_Click(object sender, RoutedEventArgs e)
         {
-            string name = ((System.Windows.Controls.Primitives.ToggleButton)sender).Name.ToString();
-            byte[] asciiBytes = System.Text.Encoding.UTF8.GetBytes(name);
-            int nameindex = (asciiBytes[name.Length - 2] - 48) * 10 + asciiBytes[name.Length - 1] - 48;
-
             for (int i = 0; i < 18; i++)
             {
                 ((System.Windows.Controls.Primitives.ToggleButton)LedMode[i]).IsChecked = false;
@@ -819,9 +815,7 @@ namespace OLEDProject
                     // follows it.
                     if (config.demo != buffer[5])
                     {
-                        int a;
-                        FeatureTab.SelectedIndex = a = buffer[5];
-                        config.demo = (byte)a;
+                        FeatureTab.SelectedIndex = config.demo = buffer[5];
                     }
                     config.ConfigRead(buffer);
 
@@ -839,15 +833,15 @@ namespace OLEDProject
                     }
                     // Index 3 is the Hardware tab. Live CPU figures are pushed to the board only
                     // while that show is the one running.
-                    if (config.demo == 3)
+                    if (config.demo == (int)ConfigFiles.DEMO_TYPE.hardware)
                     {
                         string CLK = CPU_Clock.Content.ToString();
                         // The clock is padded to 4 characters and the load to 2 so the fields keep
                         // their width on the display. "800" becomes " 800".
                         string clk_temp = CLK.PadLeft(4, ' ');
                         string CPULoad = CPU_Load.Content.ToString();
-                        string celoadpu_temp = CPULoad.PadLeft(2, ' ');
-                        if (vcommand.Command("=VAR " + CPU_temperature.Content + "," + clk_temp + "," + celoadpu_temp + "," + CPU_Power.Content + " ," + Memory.Content + " ", "", "", "", "", "") == false)
+                        string load_temp = CPULoad.PadLeft(2, ' ');
+                        if (vcommand.Command("=VAR " + CPU_temperature.Content + "," + clk_temp + "," + load_temp + "," + CPU_Power.Content + " ," + Memory.Content + " ", "", "", "", "", "") == false)
                             break;
                     }
                     // adjustTime counts polling ticks. With a 2-second interval, 300 ticks is 10
@@ -1568,7 +1562,7 @@ namespace OLEDProject
         /// </summary>
         public static System.Drawing.Image ConvertWpfImageToImage(System.Windows.Controls.Image image)
         {
-            var encoder = new BmpBitmapEncoder(); ;   // (or any other BitmapEncoder) 
+            var encoder = new BmpBitmapEncoder();   // (or any other BitmapEncoder) 
             var memoryStream = new System.IO.MemoryStream();
             encoder.Frames.Add(BitmapFrame.Create((BitmapSource)image.Source));
             encoder.Save(memoryStream);
