@@ -15,7 +15,7 @@ namespace OLEDProject
         public DriveInfo storageDev;
 
         private System.IO.Ports.SerialPort serialPort = null;
-        private Mutex m;
+        private Mutex mutex;
 
         public string version;
         public int hardwareId;
@@ -47,7 +47,7 @@ namespace OLEDProject
                             if (drive.TotalSize < 4194304)
                             {
                                 storageDev = drive;
-                                storagePath = drive.Name.ToString();
+                                storagePath = drive.Name;
                                 break;
                             }
                         }
@@ -118,7 +118,7 @@ namespace OLEDProject
                     DateTime localDate = DateTime.Now;
                     // Fifteen characters: four-digit year, then two digits each for month, day,
                     // hour, minute and second, then the day of week, 0 for Sunday through 6.
-                    String s = localDate.Year.ToString() + string.Format("{0:00}", localDate.Month).ToString() + string.Format("{0:00}", localDate.Day).ToString() + string.Format("{0:00}", localDate.Hour).ToString() + string.Format("{0:00}", localDate.Minute).ToString() + string.Format("{0:00}", localDate.Second).ToString() + ((int)localDate.DayOfWeek).ToString();
+                    String s = localDate.Year.ToString() + string.Format("{0:00}", localDate.Month) + string.Format("{0:00}", localDate.Day) + string.Format("{0:00}", localDate.Hour) + string.Format("{0:00}", localDate.Minute) + string.Format("{0:00}", localDate.Second) + ((int)localDate.DayOfWeek).ToString();
                     Command("SETD", s);
                 }
                 return true;
@@ -135,7 +135,7 @@ namespace OLEDProject
             bool createdNew;
             // A named mutex also serialises port access with any other process using the same
             // name.
-            m = new Mutex(false, "vcmM", out createdNew);
+            mutex = new Mutex(false, "vcmM", out createdNew);
 
             Reconnect();
         }
@@ -213,9 +213,9 @@ namespace OLEDProject
 
         public bool Command(string cmd, string param0 = "", string param1 = "", string param2 = "", string param3 = "", string param4 = "")
         {
-            m.WaitOne();
+            mutex.WaitOne();
             _Command(cmd, param0, param1, param2, param3, param4);
-            m.ReleaseMutex();
+            mutex.ReleaseMutex();
             // Gives the device time to act: 30 ms when hardwareId > 0, 20 ms otherwise.
             if (hardwareId > 0) Thread.Sleep(10);
             Thread.Sleep(20);
@@ -226,7 +226,7 @@ namespace OLEDProject
         public string VcmdTest(string test_str = "test")
         {
             string str = "";
-            m.WaitOne();
+            mutex.WaitOne();
             _Command("TEST", test_str);
             byte[] readBuffer = new byte[256];
             Thread.Sleep(20);
@@ -241,7 +241,7 @@ namespace OLEDProject
                 while (readBuffer[i] != 0) i++;
                 str = System.Text.Encoding.ASCII.GetString(readBuffer, 0, i);
             }
-            m.ReleaseMutex();
+            mutex.ReleaseMutex();
             return str;
         }
 
@@ -249,7 +249,7 @@ namespace OLEDProject
         {
             byte[] buf = new byte[256];
             FileStream fs = new FileStream(@"C:\temp\dump.img", FileMode.Create);
-            m.WaitOne();
+            mutex.WaitOne();
             // Reads 65536 bytes as 256 requests, keeping on reading until each request's 256 bytes
             // have arrived.
             for (int i = 0; i < 65536; i += 256)
@@ -268,14 +268,14 @@ namespace OLEDProject
                         Thread.Sleep(10);
                 }
             }
-            m.ReleaseMutex();
+            mutex.ReleaseMutex();
             fs.Flush();
             fs.Close();
         }
 
         public byte[] VcmdReadParameters()
         {
-            m.WaitOne();
+            mutex.WaitOne();
             _Command("SYST", "read");
             if (serialPort != null)
             {
@@ -295,14 +295,14 @@ namespace OLEDProject
                         Thread.Sleep(10);
                     retry++;
                 }
-                m.ReleaseMutex();
+                mutex.ReleaseMutex();
                 // For version-2 firmware bytes 10 and 11 must read 'D' or 'U' then 'N' or 'P';
                 // otherwise null. Bytes that never arrived stay zero.
                 if (version[0]=='2' && (((readBuffer[10] != 'D') && (readBuffer[10] != 'U')) || ((readBuffer[11] != 'N') && (readBuffer[11] != 'P'))))
                     return null;
                 return readBuffer;
             }
-            m.ReleaseMutex();
+            mutex.ReleaseMutex();
             return null;
         }
 
@@ -318,16 +318,16 @@ namespace OLEDProject
             bytes[26] = 13;
             bytes[27] = 10;
 
-            m.WaitOne();
+            mutex.WaitOne();
             serialPort.Write(bytes, 0, bytes.Length);
             Thread.Sleep(20);
-            m.ReleaseMutex();
+            mutex.ReleaseMutex();
         }
 
         public void VcmdReadFrame()
         {
             byte[] readBuffer = new byte[frameBufferSize];
-            m.WaitOne();
+            mutex.WaitOne();
             _Command("FRAM", "r");
             int rcvd_count = 0;
             int retry = 0;
@@ -344,7 +344,7 @@ namespace OLEDProject
                     Thread.Sleep(10);
                 retry++;
             }
-            m.ReleaseMutex();
+            mutex.ReleaseMutex();
             // With hardwareId > 0 the buffer is 176 rows of 96 bytes (16896), and each big-endian
             // byte pair fills frame[r, c/2], giving 176x48. Otherwise it is 64 rows of 128 bytes
             // (8192), and each byte holds two pixels, low nibble first, giving 256x64.
@@ -372,7 +372,7 @@ namespace OLEDProject
         public void VcmdWriteFrame(byte[] output=null)
         {
             // stream write to FB
-            m.WaitOne();
+            mutex.WaitOne();
             _Command("FRAME", "w");
             if (output == null)
             {
@@ -408,7 +408,7 @@ namespace OLEDProject
                 for (int s = 0; serialPort != null && s < frameBufferSize; s += columnSize)
                     serialPort.Write(output, s, columnSize);
             }
-            m.ReleaseMutex();
+            mutex.ReleaseMutex();
         }
 
 
@@ -474,7 +474,7 @@ namespace OLEDProject
             byte[] readBuffer = new byte[256];
             int rcvd_count = 0;
             int rcvd_total = 0;
-            m.WaitOne();
+            mutex.WaitOne();
             _Command(file_cmd);
             while (serialPort != null && delay > 0 && rcvd_total < 192)
             {
@@ -486,7 +486,7 @@ namespace OLEDProject
                     rcvd_total += nBytes;
                     if (rcvd_total >= 192)
                     {
-                        m.ReleaseMutex();
+                        mutex.ReleaseMutex();
                         return System.Text.Encoding.ASCII.GetString(readBuffer, 0, rcvd_total);
                     }
                     while (rcvd_count < rcvd_total && readBuffer[rcvd_count] != 0)
@@ -495,7 +495,7 @@ namespace OLEDProject
                     }
                     if (rcvd_count < rcvd_total)
                     {
-                        m.ReleaseMutex();
+                        mutex.ReleaseMutex();
                         return System.Text.Encoding.ASCII.GetString(readBuffer, 0, rcvd_count);
                     }
                 }
@@ -503,7 +503,7 @@ namespace OLEDProject
                     Thread.Sleep(10);
                 delay--;
             }
-            m.ReleaseMutex();
+            mutex.ReleaseMutex();
             return "";
         }
 
@@ -511,7 +511,7 @@ namespace OLEDProject
         public byte[] FileRead(int len)
         {
             byte[] buffer = new byte[len];
-            m.WaitOne();
+            mutex.WaitOne();
             // Moves 8192-byte blocks, each "FILE read" then "FILE next"; e.g. 20000 bytes go as
             // 8192, 8192 and 3616.
             for (int i = 0; i < len; i += 8192)
@@ -523,7 +523,7 @@ namespace OLEDProject
                 // A block that is missing or not of its size fails the whole read.
                 if (chunk == null || chunk.Length != count)
                 {
-                    m.ReleaseMutex();
+                    mutex.ReleaseMutex();
                     return null;
                 }
                 Array.Copy(chunk, 0, buffer, i, count);
@@ -532,7 +532,7 @@ namespace OLEDProject
                 _Command("FILE next");
                 Thread.Sleep(50);
             }
-            m.ReleaseMutex();
+            mutex.ReleaseMutex();
             return buffer;
         }
 
@@ -542,7 +542,7 @@ namespace OLEDProject
             int delay = 50;
             string filelist = "";
             Char[] split_chars = new Char[] { '*', '\r', '\n' };
-            m.WaitOne();
+            mutex.WaitOne();
             _Command("FILE dir");
             while (serialPort != null && delay > 0)
             {
@@ -562,13 +562,13 @@ namespace OLEDProject
                     Thread.Sleep(10);
                 delay--;
             }
-            m.ReleaseMutex();
+            mutex.ReleaseMutex();
             return filelist.Split(split_chars, StringSplitOptions.RemoveEmptyEntries);
         }
 
         public void FileWrite(ref byte[] data)
         {
-            m.WaitOne();
+            mutex.WaitOne();
             for (int i = 0; i < data.Length; i += 8192)
             {
                 // Each block of up to 8192 bytes gets its own "FILE write", is sent in 256-byte
@@ -584,13 +584,13 @@ namespace OLEDProject
                 }
                 Thread.Sleep(80);
             }
-            m.ReleaseMutex();
+            mutex.ReleaseMutex();
         }
 
         public void BurnWrite(ref byte[] data)
         {
             int total_len = data.Length;
-            m.WaitOne();
+            mutex.WaitOne();
             // The total length is announced first, then the data follows in 64-byte writes with no
             // pauses.
             _Command("BURN write "+total_len.ToString());
@@ -599,7 +599,7 @@ namespace OLEDProject
             {
                 serialPort.Write(data, j, (total_len - j >= 64) ? 64 : (total_len - j));
             }
-            m.ReleaseMutex();
+            mutex.ReleaseMutex();
         }
 
         /// <summary>
@@ -626,7 +626,7 @@ namespace OLEDProject
 
         public string FileList()
         {
-            m.WaitOne();
+            mutex.WaitOne();
             _Command("FILE", "list");
             string flist = "\n";
             byte[] cat = ReadAsync(53, 20);
@@ -653,7 +653,7 @@ namespace OLEDProject
                 // nibble is the catalog ID.
                 flist += "Catalog ID: " + (cat_data[0x19] >> 4).ToString() + "\n";
             }
-            m.ReleaseMutex();
+            mutex.ReleaseMutex();
             return flist;
         }
     }

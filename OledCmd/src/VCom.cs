@@ -39,7 +39,7 @@ namespace OledCmd
 							if (drive_info.TotalSize < (4096 * 1024))
 							{
 								storageDev = drive_info;
-								storagePath = drive_info.Name.ToString();
+								storagePath = drive_info.Name;
 								break;
 							}
 						}
