@@ -131,7 +131,7 @@ namespace OLEDProject
 
             if (vcom.version[0] == '2')
             {
-                string[] files_path = (String[])Directory.GetFiles(default_dir, "*.*", SearchOption.AllDirectories);
+                string[] files_path = Directory.GetFiles(default_dir, "*.*", SearchOption.AllDirectories);
                 foreach (string file in files_path)
                 {
                     string usbfile = file.Replace(default_dir, usbOled);
@@ -283,15 +283,15 @@ namespace OLEDProject
                     return;
                 sysConfig = read_result;
             }
-            rotate = (int)sysConfig[0];
-            contrast = (int)sysConfig[1];
-            oled_on = (int)sysConfig[2];
-            led_mode = (int)sysConfig[3];
-            led_on = (int)sysConfig[4];
-            demo = (int)sysConfig[5];
-            status = (int)sysConfig[6];
-            fix_ratio = (int)sysConfig[7];
-            language = (int)sysConfig[8];
+            rotate = sysConfig[0];
+            contrast = sysConfig[1];
+            oled_on = sysConfig[2];
+            led_mode = sysConfig[3];
+            led_on = sysConfig[4];
+            demo = sysConfig[5];
+            status = sysConfig[6];
+            fix_ratio = sysConfig[7];
+            language = sysConfig[8];
             // Any value other than exactly "DN" reads as disk on.
             if (sysConfig[10] == 'D' && sysConfig[11] == 'N')
                 usb_disk_off = 1;
