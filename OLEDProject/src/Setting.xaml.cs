@@ -55,10 +55,8 @@ namespace OLEDProject
             Language.SelectedIndex = l;
             version.Content = Assembly.GetExecutingAssembly().GetName().Version;
             StartupCheck.IsChecked = startupManager.Startup;
-            string HW_num = vcom.version;
             // Drops the two characters at index 5 and 6: "ABCDEFGH" becomes "ABCDEH".
-            string number = HW_num.Remove(5, 2);
-            Hardware_version.Content = number;
+            Hardware_version.Content = vcom.version.Remove(5, 2);
             // The first character of the version picks the board generation. '1' boards get the
             // USB disk toggle, and every other board gets a reset button.
             if (vcom.version != null && vcom.version[0] == '1') UsbDiskButton.Content = (u == 0) ? Properties.Resources.USBDiskoff : Properties.Resources.USBDiskon;
@@ -134,22 +132,22 @@ namespace OLEDProject
         {
             var item = Language.SelectedItem as ComboBoxItem;
 
-            string crutureName = item.Content.ToString();
-            if (crutureName == "zh-TW")
+            string cultureName = item.Content.ToString();
+            if (cultureName == "zh-TW")
                 lang = 1;
-            else if (crutureName == "zh-CN")
+            else if (cultureName == "zh-CN")
                 lang = 2;
-            else if (crutureName == "ja-JP")
+            else if (cultureName == "ja-JP")
                 lang = 3;
-            else if (crutureName == "es-ES")
+            else if (cultureName == "es-ES")
                 lang = 4;
-            else if (crutureName == "fr-FR")
+            else if (cultureName == "fr-FR")
                 lang = 5;
             else
                 lang = 0;
 
-            var ri = CultureInfo.CreateSpecificCulture(crutureName);
-            CulturesHelper.ChangeCulture(ri);
+            var culture = CultureInfo.CreateSpecificCulture(cultureName);
+            CulturesHelper.ChangeCulture(culture);
 
             // These two texts are set from code, not bound, so they are reassigned after the
             // culture change.
