@@ -330,7 +330,7 @@ namespace OLEDProject
         private void TestOledBtn_Click(object sender, RoutedEventArgs e)
         {
             string Comm;
-            Comm = TestTextBox.Text.ToString().Trim();
+            Comm = TestTextBox.Text.Trim();
             if (Comm.Length > 0)
             {
                 vcommand.Command(Comm, "", "", "", "", "");
@@ -344,7 +344,7 @@ namespace OLEDProject
             // Choosing any mode also turns the LEDs back on.
             config.led_on = 1;
             LedPowerBtn.IsChecked = false;
-            string name = ((ToggleButton)sender).Name.ToString();
+            string name = ((ToggleButton)sender).Name;
             byte[] asciiBytes = System.Text.Encoding.UTF8.GetBytes(name);
             // The mode number comes from the last two characters of the button name, which must be
             // digits. "LedModeBtn13" gives (49-48)*10 + (51-48) = 13.
@@ -519,7 +519,7 @@ namespace OLEDProject
 
         private void ShowMethodBtn_Click(object sender, RoutedEventArgs e)
         {
-            string name = ((System.Windows.Controls.Primitives.ToggleButton)sender).Name.ToString();
+            string name = ((System.Windows.Controls.Primitives.ToggleButton)sender).Name;
             byte[] asciiBytes = System.Text.Encoding.UTF8.GetBytes(name);
             int nameindex = (asciiBytes[name.Length - 2] - 48) * 10 + asciiBytes[name.Length - 1] - 48;
 

@@ -220,7 +220,7 @@ namespace OLEDProject
             {
                 string fwfilepath = Path.GetFileName(uprading_file.FileName);
                 int checksum = 0;
-                FileStream upgradingfile = new FileStream(uprading_file.FileName.ToString(), FileMode.Open, FileAccess.Read);
+                FileStream upgradingfile = new FileStream(uprading_file.FileName, FileMode.Open, FileAccess.Read);
                 int totalsize = (int)upgradingfile.Length;
                 byte[] buf = new byte[totalsize];
                 byte[] buftail = new byte[4];
