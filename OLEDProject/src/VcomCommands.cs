@@ -230,11 +230,20 @@ namespace OLEDProject
             _Command("TEST", test_str);
             byte[] readBuffer = new byte[256];
             Thread.Sleep(20);
-            // Reads up to 68 bytes after a 20 ms wait, until the reply's zero byte has arrived; the
-            // reply ends at the first zero byte.
+            // Reads up to 68 bytes after a 20 ms wait, until the reply's zero byte has arrived or
+            // about 1 s of silence has passed; the reply ends at the first zero byte.
             int bytesRead = 0;
-            while (bytesRead < 4 + 64 && Array.IndexOf(readBuffer, (byte)0, 0, bytesRead) < 0)
-                bytesRead += serialPort.Read(readBuffer, bytesRead, 4 + 64 - bytesRead);
+            int retry = 100;
+            while (serialPort != null && bytesRead < 4 + 64 && retry > 0 && Array.IndexOf(readBuffer, (byte)0, 0, bytesRead) < 0)
+            {
+                if (serialPort.BytesToRead > 0)
+                    bytesRead += serialPort.Read(readBuffer, bytesRead, 4 + 64 - bytesRead);
+                else
+                {
+                    Thread.Sleep(10);
+                    retry--;
+                }
+            }
             if (bytesRead > 0)
             {
                 int i = 0;
@@ -250,27 +259,34 @@ namespace OLEDProject
             byte[] buf = new byte[256];
             FileStream fs = new FileStream(@"C:\temp\dump.img", FileMode.Create);
             mutex.WaitOne();
-            // Reads 65536 bytes as 256 requests, keeping on reading until each request's 256 bytes
-            // have arrived.
-            for (int i = 0; i < 65536; i += 256)
+            try
             {
-                int count = 256;
-                _Command("DUMP", "1", i.ToString());
-                while (count > 0)
+                // Reads 65536 bytes as 256 requests, keeping on reading until each request's 256
+                // bytes have arrived.
+                for (int i = 0; i < 65536; i += 256)
                 {
-                    int bytesRead = serialPort.Read(buf, 0, count);
-                    if (bytesRead > 0)
+                    int count = 256;
+                    _Command("DUMP", "1", i.ToString());
+                    while (count > 0)
                     {
-                        fs.Write(buf, 0, bytesRead);
-                        count -= bytesRead;
+                        int bytesRead = serialPort.Read(buf, 0, count);
+                        if (bytesRead > 0)
+                        {
+                            fs.Write(buf, 0, bytesRead);
+                            count -= bytesRead;
+                        }
+                        else
+                            Thread.Sleep(10);
                     }
-                    else
-                        Thread.Sleep(10);
                 }
             }
-            mutex.ReleaseMutex();
-            fs.Flush();
-            fs.Close();
+            finally
+            {
+                // A failed read still releases the port and closes the dump.
+                mutex.ReleaseMutex();
+                fs.Flush();
+                fs.Close();
+            }
         }
 
         public byte[] VcmdReadParameters()

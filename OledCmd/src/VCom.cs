@@ -76,7 +76,9 @@ namespace OledCmd
 				serialPort.Handshake = Handshake.None;
 				serialPort.Open();
 				version = VcmdTest("version"); // query Firmware version
-				if (version[0] == '2')
+				if (version.Length == 0)
+					Close(); // No answer: the board is not ready.
+				else if (version[0] == '2')
 					storagePath = @"B:\"; // Firmware v2 does not have drive info.
 			}
 		}
@@ -182,9 +184,19 @@ namespace OledCmd
 			byte[] rcv_buf = new byte[256];
 			Thread.Sleep(20);
 			int rcv_cnt = 0;
-			// Reads until the reply's zero byte has arrived; the reply is cut at it.
-			while (rcv_cnt < 68 && Array.IndexOf(rcv_buf, (byte)0, 0, rcv_cnt) < 0)
-				rcv_cnt += serialPort.Read(rcv_buf, rcv_cnt, 68 - rcv_cnt);
+			int retry = 100;
+			// Reads until the reply's zero byte has arrived, or about 1 s of silence has passed;
+			// the reply is cut at it.
+			while (rcv_cnt < 68 && retry > 0 && Array.IndexOf(rcv_buf, (byte)0, 0, rcv_cnt) < 0)
+			{
+				if (serialPort.BytesToRead > 0)
+					rcv_cnt += serialPort.Read(rcv_buf, rcv_cnt, 68 - rcv_cnt);
+				else
+				{
+					Thread.Sleep(10);
+					retry--;
+				}
+			}
 			int i = 0;
 			while (rcv_buf[i] != 0)
 				i++;
